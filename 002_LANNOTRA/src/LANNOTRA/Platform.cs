@@ -45,7 +45,7 @@ namespace LANNOTRA{
         {
             string file =
                System.Reflection.Assembly.GetExecutingAssembly().
-               GetName().CodeBase.Substring(0);
+               Location;
 
             return Path.GetDirectoryName(file);
         }

@@ -67,6 +67,7 @@ namespace LANNOTRA
                     for (slot = 0; slot < 8; slot++)
                     {
                         thisCIO = new CIO();
+                        id = string.Empty;
 
                         Platform.ChangeToSlot((byte)slot);
 

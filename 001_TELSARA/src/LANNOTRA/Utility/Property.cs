@@ -138,7 +138,7 @@ namespace LANNOTRA
                     }
                     else if (strLine.IndexOf("=") != -1)
                     {
-                        String[] pair = strLine.Split(theEqual);
+                        String[] pair = strLine.Split(theEqual, 2);
                         key = Regex.Replace(pair[0], @"^[ \t]+|[ \t]+$", "");
                         val = Regex.Replace(pair[1], @"^[ \t]+|[ \t]+$", "");
 
