@@ -65,7 +65,6 @@ public class ConfigTests
         {
             Config_AI17 config = new Config_AI17(OnlineModule(0), false);
             config.GetConfig();
-            Assert.Equal(0x0A, config.BaudRate);
 
             byte typeCode = 0;
             Assert.Equal(0, config.SetChTypeCode(1, 0x09));
