@@ -6,7 +6,7 @@ namespace LANNOTRA
 {
     /// <summary>
     /// 8 个底板插槽的配置表、自动配置文件与模块数据文件
-    /// 自动配置文件每个插槽一段 [SlotN]：ID、CmdCount、CmdJ、DescrCount、DescrNameJ、DescrJ（空值不写）
+    /// 自动配置文件每个插槽一段 [SlotN]：ID，CmdCount 与 CmdJ，DescrNameCount 与 DescrNameJ，DescrCount 与 DescrJ（空值不写）
     /// </summary>
     public static class Document
     {
