@@ -131,6 +131,40 @@ public class ConfigTests
     }
 
     [Fact]
+    public void UpdateModuleConfigKeepsTheBaudRateFormatAndTypeCodeThatItIsNotAskedToChange()
+    {
+        using (new StandIn("com1@03:87017Z:baud=6:fmt=1"))
+        {
+            SearchComportOption option = new SearchComportOption();
+            option.useN81 = false;
+            option.useN82 = true;
+            CIO io = SearchTests.SearchCom1(option)[0];
+            IOAPI.uart_Open(1, Var.BaudRateSelection[io.useBaudrate], 8, 0, 2);
+
+            Config_AI17 config = new Config_AI17(io, false);
+            config.TypeCode = 0x08;
+            Assert.Equal(0, config.UpdateModuleConfig());
+            config = new Config_AI17(io, false);
+            config.GetConfig();
+            Assert.Equal(6, config.BaudRate);
+            Assert.Equal(2, config.StopBit);
+            Assert.Equal(0x08, config.TypeCode);
+
+            config.BaudRate = 7;    // stored: the module stays at 9600 until its reset
+            Assert.Equal(0, config.UpdateModuleConfig());
+            config = new Config_AI17(io, false);
+            config.GetConfig();
+            config.FastMode = 1;
+            Assert.Equal(0, config.UpdateModuleConfig());
+            config = new Config_AI17(io, false);
+            config.GetConfig();
+            Assert.Equal(0x08, config.TypeCode);
+            Assert.Equal(7, config.BaudRate);
+            IOAPI.uart_Close(1);
+        }
+    }
+
+    [Fact]
     public void ModbusModuleIsConfiguredThroughItsModbusCommands()
     {
         using (new StandIn("com1@05:87017Z:proto=rtu:fw=B2.10"))
@@ -168,6 +202,7 @@ public class ConfigTests
         config.GetSingleMode(ref mode);
         for (short ch = 0; ch < config.AICh; ch++) config.GetChTypeCode(ch, ref typeCode);
         config.SetChTypeCode(1, 0x0A);
+        config.SetSingleMode(1);
         config.SetChannelStatus(0x1FF);
         config.DataFormat = 2;
         config.UpdateModuleConfig();
@@ -183,6 +218,20 @@ public class ConfigTests
         reloaded.GetChTypeCode(1, ref typeCode);
         Assert.Equal(0x0A, typeCode);
         Assert.Equal(2, reloaded.DataFormat);
+
+        Assert.True(Utility.LoadIO(PluginPath, OfflineModule("87017Z", 3), true));
+        Config_AI17 dsub = new Config_AI17(OfflineModule("87017D", 4), true);
+        dsub.SetChannelStatus(0x3F);
+        dsub.SetChTypeCode(2, 0x0A);
+        dsub.UpdateAutoConfigCmd();
+        Document.Init();
+        Assert.True(Document.LoadAutoConfigCmd("AutoConfig_0.ini"));
+        Assert.Equal("2505000A0221F", Document.configArr[3].ConfigCmd[0]);
+        reloaded = new Config_AI17(OfflineModule("87017D", 4), true);
+        reloaded.GetChannelStatus(ref mask, new byte[32]);
+        Assert.Equal(0x3Fu, mask);
+        reloaded.GetChTypeCode(2, ref typeCode);
+        Assert.Equal(0x0A, typeCode);
     }
 
     [Fact]

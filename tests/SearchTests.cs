@@ -100,7 +100,8 @@ public class SearchTests
     [Fact]
     public void ModbusSearchFindsRtuAndAsciiModulesByName()
     {
-        using (new StandIn("com1@05:87017Z:proto=rtu:fw=B2.10", "com1@06:87017D:proto=ascii", "com1@02:87017Z"))
+        using (new StandIn("com1@05:87017Z:proto=rtu:fw=B2.10", "com1@06:87017D:proto=ascii", "com1@02:87017Z",
+                           "com1@03:87017Z:proto=ascii:fmt=1"))
         {
             SearchComportOption option = new SearchComportOption();
             option.useDCON = false;
@@ -115,6 +116,13 @@ public class SearchTests
             Assert.Equal((short)Protocol.ProtocolType.ePROTOCOL_TYPE_DCON, client[0].supportedProtocol);
             Assert.Equal("87017D", client[1].module.ID);
             Assert.Equal((short)Protocol.ProtocolType.ePROTOCOL_TYPE_MODBUS_ASCII, client[1].useProtocol);
+
+            option.useRTU = false;
+            option.useN81 = false;
+            option.useN82 = true;
+            CIO io = (CIO)Assert.Single(SearchCom1(option));
+            Assert.Equal(3, io.netAddress);
+            Assert.Equal(2, io.useStopBit);
         }
     }
 

@@ -2,9 +2,9 @@
 // For each port that its modules use it opens a pseudo-terminal and links it as COM<n> in the working
 // directory, where IOAPI opens port n. On port 0 the module in the slot that the file SLOT names answers
 // (at address 00 and its own), on other ports the module with the command's address; each answers only at
-// its own baud rate, in its protocol, from its state, which the set commands change.
+// its own baud rate and stop bits, in its protocol, from its state, which the set commands change.
 // Usage: Device slot<N>:<ID>[:option]... com<N>@<AA>:<ID>[:option]...
-//   options: fw=<firmware> baud=<DCON baud code> chk=<0|1> proto=<dcon|rtu|ascii> in=<v0>,<v1>,...
+//   options: fw=<firmware> baud=<DCON baud code> fmt=<0 N81|1 N82|2 even|3 odd> chk=<0|1> proto=<dcon|rtu|ascii> in=<v0>,<v1>,...
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -17,7 +17,7 @@ class Module
 {
     public string ID, Firmware = "C1.04";
     public int Address = 1, TypeCode = 0, BaudReg = 10, FF = 0, Protocol = 0;
-    public int LiveBaud = 10, LiveChecksum = 0, LiveProtocol = 0;    // in force until the stand-in restarts
+    public int LiveBaud = 10, LiveFormat = 0, LiveChecksum = 0, LiveProtocol = 0;    // in force until the stand-in restarts
     public uint Mask = 0x3FF;
     public int[] ChType = new int[20];
     public double[] Input = new double[20];
@@ -47,7 +47,7 @@ static class Device
     [StructLayout(LayoutKind.Sequential)]
     struct PollFd { public int fd; public short events, revents; }
 
-    const int O_RDWR = 2, O_NOCTTY = 0x100, POLLIN = 1;
+    const int O_RDWR = 2, O_NOCTTY = 0x100, POLLIN = 1, CSTOPB = 0x40;
 
     // full range of each type code, as AIProtocol scales it (mV, V or mA; thermocouples as a fraction)
     static readonly double[] FullRange = { 15, 50, 100, 500, 1, 2.5, 20, 20, 10, 5, 1, 500, 150, 20,
@@ -70,6 +70,7 @@ static class Device
                 string key = part[i].Substring(0, part[i].IndexOf('=')), val = part[i].Substring(key.Length + 1);
                 if (key == "fw") m.Firmware = val;
                 else if (key == "baud") m.BaudReg = m.LiveBaud = int.Parse(val);
+                else if (key == "fmt") m.LiveFormat = int.Parse(val);
                 else if (key == "chk") m.LiveChecksum = int.Parse(val);
                 else if (key == "proto") m.Protocol = m.LiveProtocol = Array.IndexOf(new[] { "dcon", "rtu", "ascii" }, val);
                 else if (key == "in")
@@ -79,6 +80,7 @@ static class Device
                 }
             }
             m.FF = m.LiveChecksum << 6;
+            m.BaudReg = m.LiveBaud | m.LiveFormat << 6;
             int port = 0;
             if (part[0].StartsWith("slot")) slots[int.Parse(part[0].Substring(4))] = m;
             else
@@ -132,12 +134,13 @@ static class Device
             byte[] tio = new byte[256];
             tcgetattr(slave, tio);
             int baud = Array.IndexOf(Speeds, cfgetispeed(tio)) + 3;
+            bool stop2 = (BitConverter.ToUInt32(tio, 8) & CSTOPB) != 0;    // parity can't be seen on a pseudo-terminal
             byte[] reply = null;
             byte[] frame = buf.ToArray();
             if (frame.Length >= 4 && CRC16(frame, frame.Length) == 0)
             {
                 buf.Clear();
-                reply = Modbus(Find(port, frame[0], baud, 1, false), frame, frame.Length - 2, 1);
+                reply = Modbus(Find(port, frame[0], baud, stop2, 1, false), frame, frame.Length - 2, 1);
             }
             else if (buf.Contains(13))
             {
@@ -150,16 +153,16 @@ static class Device
                 {
                     if (text.Length % 2 == 0) continue;
                     byte[] f = Convert.FromHexString(text.Substring(1));
-                    if (LRC(f, f.Length - 1) == f[f.Length - 1]) reply = Modbus(Find(port, addr, baud, 2, false), f, f.Length - 1, 2);
+                    if (LRC(f, f.Length - 1) == f[f.Length - 1]) reply = Modbus(Find(port, addr, baud, stop2, 2, false), f, f.Length - 1, 2);
                 }
-                else reply = Dcon(Find(port, addr, baud, 0, true), text);
+                else reply = Dcon(Find(port, addr, baud, stop2, 0, true), text);
             }
             if (reply != null) write(master, reply, (IntPtr)reply.Length);
         }
     }
 
-    // the module on the port that answers this address at this baud rate in this protocol
-    static Module Find(int port, int addr, int baud, int protocol, bool slotAnswersZero)
+    // the module on the port that answers this address at this baud rate and stop bits in this protocol
+    static Module Find(int port, int addr, int baud, bool stop2, int protocol, bool slotAnswersZero)
     {
         List<Module> candidates = ports[port];
         if (port == 0)
@@ -170,7 +173,7 @@ static class Device
                 candidates.Add(slots[slot]);
         }
         foreach (Module m in candidates)
-            if ((m.Address == addr || (port == 0 && slotAnswersZero && addr == 0)) && m.LiveBaud == baud && m.LiveProtocol == protocol)
+            if ((m.Address == addr || (port == 0 && slotAnswersZero && addr == 0)) && m.LiveBaud == baud && (m.LiveFormat == 1) == stop2 && m.LiveProtocol == protocol)
                 return m;
         return null;
     }

@@ -84,9 +84,12 @@ namespace LANNOTRA
                 this.useNetAddress = (byte)io.netAddress;
                 this.tmpNetAddress = useNetAddress;
                 this.useBaudrate = (byte)io.useBaudrate;
+                this.tmpBaudrate = useBaudrate;
                 this.useParity = (byte)io.useParity;
+                this.tmpParity = useParity;
                 this.useDataBit = (byte)io.useDataBit;
                 this.useStopBit = (byte)io.useStopBit;
+                this.tmpStopBit = useStopBit;
                 this.gIO = io;
 
                 this.OffLineFlag = ifOffline;
@@ -132,13 +135,13 @@ namespace LANNOTRA
                                         gIO.module.aiCh = 8;
 
                                     useChannelStatus = Convert.ToUInt32(((string)offlineConfig.ConfigCmd[2])
-                                                                        .Substring(3, 4), 16);
+                                                                        .Substring(3, this.gIO.module.ID.IndexOf("17Z") >= 0 ? 4 : 2), 16);
                                     tmpChannelStatus = useChannelStatus;
 
                                     for (i = 0; i < gIO.module.aiCh; i++)
                                     {
                                         configCmd = (string)offlineConfig.ConfigCmd[3 + i];
-                                        useChTypeCode[i] = Convert.ToByte(configCmd.Substring(6, 2), 16);
+                                        useChTypeCode[i] = Convert.ToByte(configCmd.Substring(configCmd.IndexOf('R') + 1, 2), 16);
 
                                     }
                                 }
@@ -150,13 +153,13 @@ namespace LANNOTRA
                                     else
                                         gIO.module.aiCh = 16;
 
-                                    useChannelStatus = Convert.ToUInt32(((string)offlineConfig.ConfigCmd[2]).Substring(3, 6), 16);
+                                    useChannelStatus = Convert.ToUInt32(((string)offlineConfig.ConfigCmd[2]).Substring(3, this.gIO.module.ID.IndexOf("17Z") >= 0 ? 6 : 4), 16);
                                     tmpChannelStatus = useChannelStatus;
 
                                     for (i = 0; i < gIO.module.aiCh; i++)
                                     {
                                         configCmd = (string)offlineConfig.ConfigCmd[3 + i];
-                                        useChTypeCode[i] = Convert.ToByte(configCmd.Substring(7, 2), 16);
+                                        useChTypeCode[i] = Convert.ToByte(configCmd.Substring(configCmd.IndexOf('R') + 1, 2), 16);
                                     }
                                 }
 
@@ -697,8 +700,10 @@ namespace LANNOTRA
                             byte tmpIndex = 0;
 
                             this.useTypeCode = ModuleType;
+                            this.tmpTypeCode = this.useTypeCode;
 
                             this.useBaudrate = (byte)(baudrateReg & 0x3f);
+                            this.tmpBaudrate = this.useBaudrate;
 
                             tmpIndex = (byte)((baudrateReg & 0xc0) >> 6);
 
@@ -807,6 +812,11 @@ namespace LANNOTRA
                 }
                 else
                 {
+                    TransmissionReg = (byte)(useDataFormat +
+                                             (byte)(useFastMode << 5) +
+                                             (byte)(useChecksum << 6) +
+                                             (byte)(useInputFilter << 7));
+
                     if (gIO.slotLocate >= 0)
                         writeList[0] = string.Format("25{0:X2}{1:X2}{2:X2}{3:X2}21F",
                                                      gIO.slotLocate + 2, useTypeCode, useBaudrate, TransmissionReg);

@@ -569,6 +569,8 @@ namespace LANNOTRA
 																io.useStopBit=1;
 																io.useChecksum=(short)Protocol.CheckSumType.eNon_CHECK_SUM;
 
+																IOAPI.uart_ChangeFormat(port,(byte)io.useDataBit,(byte)io.useParity,(byte)io.useStopBit);
+
 																Protocol_Type = Protocol.GetModuleName( io, ref firmware );
 						
 																if(Protocol_Type==0 && firmware.Length>3)
@@ -590,6 +592,8 @@ namespace LANNOTRA
 																io.useParity=(byte)Protocol.ParityType.eNoneParity;
 																io.useChecksum=(short)Protocol.CheckSumType.eNon_CHECK_SUM;
 																io.useStopBit=2;
+
+																IOAPI.uart_ChangeFormat(port,(byte)io.useDataBit,(byte)io.useParity,(byte)io.useStopBit);
 
 																Protocol_Type = Protocol.GetModuleName( io, ref firmware );
 
@@ -613,6 +617,8 @@ namespace LANNOTRA
 																io.useChecksum=(short)Protocol.CheckSumType.eNon_CHECK_SUM;
 																io.useStopBit=1;
 
+																IOAPI.uart_ChangeFormat(port,(byte)io.useDataBit,(byte)io.useParity,(byte)io.useStopBit);
+
 																Protocol_Type = Protocol.GetModuleName( io, ref firmware );
 
 																if(Protocol_Type==0 && firmware.Length>3)
@@ -634,6 +640,8 @@ namespace LANNOTRA
 																io.useParity=(byte)Protocol.ParityType.eOddParity;
 																io.useChecksum=(short)Protocol.CheckSumType.eNon_CHECK_SUM;
 																io.useStopBit=1;
+
+																IOAPI.uart_ChangeFormat(port,(byte)io.useDataBit,(byte)io.useParity,(byte)io.useStopBit);
 
 																Protocol_Type = Protocol.GetModuleName( io, ref firmware );
 
