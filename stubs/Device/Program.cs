@@ -69,7 +69,7 @@ static class Device
             {
                 string key = part[i].Substring(0, part[i].IndexOf('=')), val = part[i].Substring(key.Length + 1);
                 if (key == "fw") m.Firmware = val;
-                else if (key == "baud") m.BaudReg = m.LiveBaud = int.Parse(val);
+                else if (key == "baud") m.LiveBaud = int.Parse(val);
                 else if (key == "fmt") m.LiveFormat = int.Parse(val);
                 else if (key == "chk") m.LiveChecksum = int.Parse(val);
                 else if (key == "proto") m.Protocol = m.LiveProtocol = Array.IndexOf(new[] { "dcon", "rtu", "ascii" }, val);
