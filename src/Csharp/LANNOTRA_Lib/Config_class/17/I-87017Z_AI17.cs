@@ -97,7 +97,7 @@ namespace LANNOTRA
 
                 int i;
                 string configCmd, tmpString;
-                byte tmpong;
+                byte transmissionReg;
 
 
                 if (this.gIO.module.ID.IndexOf("17Z") >= 0)
@@ -173,34 +173,34 @@ namespace LANNOTRA
                             }
 
 
-                            tmpong = Convert.ToByte(((string)offlineConfig.ConfigCmd[0]).Substring(8, 2), 16);
-                            this.useChecksum = (byte)((tmpong & 0x40) >> 6);
+                            transmissionReg = Convert.ToByte(((string)offlineConfig.ConfigCmd[0]).Substring(8, 2), 16);
+                            this.useChecksum = (byte)((transmissionReg & 0x40) >> 6);
                             this.tmpChecksum = this.useChecksum;
 
-                            this.useDataFormat = (byte)(tmpong & 0x03);
+                            this.useDataFormat = (byte)(transmissionReg & 0x03);
                             this.tmpDataFormat = this.useDataFormat;
 
-                            this.useFastMode = (byte)((tmpong & 0x20) >> 5);
+                            this.useFastMode = (byte)((transmissionReg & 0x20) >> 5);
                             this.tmpFastMode = this.useFastMode;
 
-                            this.useInputFilter = (byte)((tmpong & 0x80) >> 7);
+                            this.useInputFilter = (byte)((transmissionReg & 0x80) >> 7);
                             this.tmpInputFilter = this.useInputFilter;
 
                         }
                         else
                         {
-                            tmpong = 0x00;
+                            transmissionReg = 0x00;
 
-                            this.useChecksum = (byte)((tmpong & 0x40) >> 6);
+                            this.useChecksum = (byte)((transmissionReg & 0x40) >> 6);
                             this.tmpChecksum = this.useChecksum;
 
-                            this.useDataFormat = (byte)(tmpong & 0x03);
+                            this.useDataFormat = (byte)(transmissionReg & 0x03);
                             this.tmpDataFormat = this.useDataFormat;
 
-                            this.useFastMode = (byte)((tmpong & 0x20) >> 5);
+                            this.useFastMode = (byte)((transmissionReg & 0x20) >> 5);
                             this.tmpFastMode = this.useFastMode;
 
-                            this.useInputFilter = (byte)((tmpong & 0x80) >> 7);
+                            this.useInputFilter = (byte)((transmissionReg & 0x80) >> 7);
                             this.tmpInputFilter = this.useInputFilter;
 
                             if (this.gIO.module.ID.IndexOf("17Z") >= 0 || this.gIO.module.ID.IndexOf("17D") >= 0)
@@ -258,18 +258,18 @@ namespace LANNOTRA
                     }
                     else
                     {
-                        tmpong = 0x00;
+                        transmissionReg = 0x00;
 
-                        this.useChecksum = (byte)((tmpong & 0x40) >> 6);
+                        this.useChecksum = (byte)((transmissionReg & 0x40) >> 6);
                         this.tmpChecksum = this.useChecksum;
 
-                        this.useDataFormat = (byte)(tmpong & 0x03);
+                        this.useDataFormat = (byte)(transmissionReg & 0x03);
                         this.tmpDataFormat = this.useDataFormat;
 
-                        this.useFastMode = (byte)((tmpong & 0x20) >> 5);
+                        this.useFastMode = (byte)((transmissionReg & 0x20) >> 5);
                         this.tmpFastMode = this.useFastMode;
 
-                        this.useInputFilter = (byte)((tmpong & 0x80) >> 7);
+                        this.useInputFilter = (byte)((transmissionReg & 0x80) >> 7);
                         this.tmpInputFilter = this.useInputFilter;
 
                         if (this.gIO.module.ID.IndexOf("17Z") >= 0)
@@ -328,19 +328,19 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    tmpong = 0x00;
+                    transmissionReg = 0x00;
 
 
-                    this.useChecksum = (byte)((tmpong & 0x40) >> 6);
+                    this.useChecksum = (byte)((transmissionReg & 0x40) >> 6);
                     this.tmpChecksum = this.useChecksum;
 
-                    this.useDataFormat = (byte)(tmpong & 0x03);
+                    this.useDataFormat = (byte)(transmissionReg & 0x03);
                     this.tmpDataFormat = this.useDataFormat;
 
-                    this.useFastMode = (byte)((tmpong & 0x20) >> 5);
+                    this.useFastMode = (byte)((transmissionReg & 0x20) >> 5);
                     this.tmpFastMode = this.useFastMode;
 
-                    this.useInputFilter = (byte)((tmpong & 0x80) >> 7);
+                    this.useInputFilter = (byte)((transmissionReg & 0x80) >> 7);
                     this.tmpInputFilter = this.useInputFilter;
 
                     if (this.gIO.module.ID.IndexOf("17Z") >= 0)
@@ -697,7 +697,7 @@ namespace LANNOTRA
 
                         if (errCode == 0)
                         {
-                            byte tmpIndex = 0;
+                            byte formatIndex = 0;
 
                             this.useTypeCode = ModuleType;
                             this.tmpTypeCode = this.useTypeCode;
@@ -705,9 +705,9 @@ namespace LANNOTRA
                             this.useBaudrate = (byte)(baudrateReg & 0x3f);
                             this.tmpBaudrate = this.useBaudrate;
 
-                            tmpIndex = (byte)((baudrateReg & 0xc0) >> 6);
+                            formatIndex = (byte)((baudrateReg & 0xc0) >> 6);
 
-                            switch (tmpIndex)
+                            switch (formatIndex)
                             {
                                 case 0: //Non
                                     useParity = 0;
@@ -1036,7 +1036,7 @@ namespace LANNOTRA
 
             bool flag = false;
             CmdDebug tmpDebug;
-            byte tmpong = 0x00;
+            byte formatIndex = 0x00;
 
 
             short errCode = 0;
@@ -1063,21 +1063,21 @@ namespace LANNOTRA
                                                 (byte)(tmpInputFilter << 7));
 
                         if (tmpStopBit == 2)
-                            tmpong = 1;
+                            formatIndex = 1;
                         else
                         {
                             switch (tmpParity)
                             {
                                 case 0: //Non
-                                    tmpong = 0;
+                                    formatIndex = 0;
                                     break;
 
                                 case 1: //ODD
-                                    tmpong = 3;
+                                    formatIndex = 3;
                                     break;
 
                                 case 2: //EVEN
-                                    tmpong = 2;
+                                    formatIndex = 2;
                                     break;
                             }
                         }
@@ -1101,7 +1101,7 @@ namespace LANNOTRA
                         if (flag)
                         {
                             errCode = Protocol.SetModuleConfig(gIO, ref tmpDebug, tmpNetAddress, tmpTypeCode,
-                                                    (byte)(tmpBaudrate + (tmpong << 6)), TransmissionFF);
+                                                    (byte)(tmpBaudrate + (formatIndex << 6)), TransmissionFF);
 
 
                             if (errCode != 0)
