@@ -237,7 +237,7 @@ namespace LANNOTRA
 				{
 						SearchRun = true;
 						short port=sOption.portNumber;
-						short Protocol_Type=0;
+						short result=0;
 						string firmware=string.Empty;
 
 						if(PortOpen)
@@ -277,9 +277,9 @@ namespace LANNOTRA
 
 																		IOAPI.uart_ChangeFormat(port,(byte)io.useDataBit,(byte)io.useParity,(byte)io.useStopBit);
 
-																		Protocol_Type = Protocol.GetModuleName( io, ref firmware );
+																		result = Protocol.GetModuleName( io, ref firmware );
 											
-																		if(Protocol_Type==0 && firmware.Length>3)
+																		if(result==0 && firmware.Length>3)
 																		{
 																				io.module.ID=firmware;
 																				AddIOToSearchPort(io);
@@ -301,9 +301,9 @@ namespace LANNOTRA
 
 																		IOAPI.uart_ChangeFormat(port,(byte)io.useDataBit,(byte)io.useParity,(byte)io.useStopBit);
 
-																		Protocol_Type = Protocol.GetModuleName( io, ref firmware );
+																		result = Protocol.GetModuleName( io, ref firmware );
 											
-																		if(Protocol_Type==0 && firmware.Length>3)
+																		if(result==0 && firmware.Length>3)
 																		{
 																				io.module.ID=firmware;
 																				AddIOToSearchPort(io);
@@ -325,9 +325,9 @@ namespace LANNOTRA
 
 																		IOAPI.uart_ChangeFormat(port,(byte)io.useDataBit,(byte)io.useParity,(byte)io.useStopBit);
 
-																		Protocol_Type = Protocol.GetModuleName( io, ref firmware );
+																		result = Protocol.GetModuleName( io, ref firmware );
 											
-																		if(Protocol_Type==0 && firmware.Length>3)
+																		if(result==0 && firmware.Length>3)
 																		{
 																				io.module.ID=firmware;
 																				AddIOToSearchPort(io);
@@ -349,9 +349,9 @@ namespace LANNOTRA
 
 																		IOAPI.uart_ChangeFormat(port,(byte)io.useDataBit,(byte)io.useParity,(byte)io.useStopBit);
 
-																		Protocol_Type = Protocol.GetModuleName( io, ref firmware );
+																		result = Protocol.GetModuleName( io, ref firmware );
 											
-																		if(Protocol_Type==0 && firmware.Length>3)
+																		if(result==0 && firmware.Length>3)
 																		{
 																				io.module.ID=firmware;
 																				AddIOToSearchPort(io);
@@ -375,9 +375,9 @@ namespace LANNOTRA
 																		io.useChecksum=(short)Protocol.CheckSumType.eCHECK_SUM;
 
 																		IOAPI.uart_ChangeFormat(port,(byte)io.useDataBit,(byte)io.useParity,(byte)io.useStopBit);
-																		Protocol_Type = Protocol.GetModuleName( io, ref firmware );
+																		result = Protocol.GetModuleName( io, ref firmware );
 
-																		if(Protocol_Type==0 && firmware.Length>3)
+																		if(result==0 && firmware.Length>3)
 																		{
 																				io.module.ID=firmware;
 																				AddIOToSearchPort(io);
@@ -398,9 +398,9 @@ namespace LANNOTRA
 																		io.useChecksum=(short)Protocol.CheckSumType.eCHECK_SUM;
 
 																		IOAPI.uart_ChangeFormat(port,(byte)io.useDataBit,(byte)io.useParity,(byte)io.useStopBit);
-																		Protocol_Type = Protocol.GetModuleName( io, ref firmware );
+																		result = Protocol.GetModuleName( io, ref firmware );
 
-																		if(Protocol_Type==0 && firmware.Length>3)
+																		if(result==0 && firmware.Length>3)
 																		{
 																				io.module.ID=firmware;
 																				AddIOToSearchPort(io);
@@ -421,9 +421,9 @@ namespace LANNOTRA
 																		io.useChecksum=(short)Protocol.CheckSumType.eCHECK_SUM;
 
 																		IOAPI.uart_ChangeFormat(port,(byte)io.useDataBit,(byte)io.useParity,(byte)io.useStopBit);
-																		Protocol_Type = Protocol.GetModuleName( io, ref firmware );
+																		result = Protocol.GetModuleName( io, ref firmware );
 
-																		if(Protocol_Type==0 && firmware.Length>3)
+																		if(result==0 && firmware.Length>3)
 																		{
 																				io.module.ID=firmware;
 																				AddIOToSearchPort(io);
@@ -444,9 +444,9 @@ namespace LANNOTRA
 																		io.useChecksum=(short)Protocol.CheckSumType.eCHECK_SUM;
 
 																		IOAPI.uart_ChangeFormat(port,(byte)io.useDataBit,(byte)io.useParity,(byte)io.useStopBit);
-																		Protocol_Type = Protocol.GetModuleName( io, ref firmware );
+																		result = Protocol.GetModuleName( io, ref firmware );
 
-																		if(Protocol_Type==0 && firmware.Length>3)
+																		if(result==0 && firmware.Length>3)
 																		{
 																				io.module.ID=firmware;
 																				AddIOToSearchPort(io);
@@ -472,9 +472,9 @@ namespace LANNOTRA
 
 																IOAPI.uart_ChangeFormat(port,(byte)io.useDataBit,(byte)io.useParity,(byte)io.useStopBit);
 
-																Protocol_Type = Protocol.GetModuleName( io, ref firmware );
+																result = Protocol.GetModuleName( io, ref firmware );
 						
-																if(Protocol_Type==0 && firmware.Length>3)
+																if(result==0 && firmware.Length>3)
 																{
 																		io.module.ID=firmware;
 																		AddIOToSearchPort(io);
@@ -496,9 +496,9 @@ namespace LANNOTRA
 
 																IOAPI.uart_ChangeFormat(port,(byte)io.useDataBit,(byte)io.useParity,(byte)io.useStopBit);
 
-																Protocol_Type = Protocol.GetModuleName( io, ref firmware );
+																result = Protocol.GetModuleName( io, ref firmware );
 
-																if(Protocol_Type==0 && firmware.Length>3)
+																if(result==0 && firmware.Length>3)
 																{
 																		io.module.ID=firmware;
 																		AddIOToSearchPort(io);
@@ -520,9 +520,9 @@ namespace LANNOTRA
 
 																IOAPI.uart_ChangeFormat(port,(byte)io.useDataBit,(byte)io.useParity,(byte)io.useStopBit);
 
-																Protocol_Type = Protocol.GetModuleName( io, ref firmware );
+																result = Protocol.GetModuleName( io, ref firmware );
 
-																if(Protocol_Type==0 && firmware.Length>3)
+																if(result==0 && firmware.Length>3)
 																{
 																		io.module.ID=firmware;
 																		AddIOToSearchPort(io);
@@ -544,9 +544,9 @@ namespace LANNOTRA
 
 																IOAPI.uart_ChangeFormat(port,(byte)io.useDataBit,(byte)io.useParity,(byte)io.useStopBit);
 
-																Protocol_Type = Protocol.GetModuleName( io, ref firmware );
+																result = Protocol.GetModuleName( io, ref firmware );
 
-																if(Protocol_Type==0 && firmware.Length>3)
+																if(result==0 && firmware.Length>3)
 																{
 																		io.module.ID=firmware;
 																		AddIOToSearchPort(io);
@@ -571,9 +571,9 @@ namespace LANNOTRA
 
 																IOAPI.uart_ChangeFormat(port,(byte)io.useDataBit,(byte)io.useParity,(byte)io.useStopBit);
 
-																Protocol_Type = Protocol.GetModuleName( io, ref firmware );
+																result = Protocol.GetModuleName( io, ref firmware );
 						
-																if(Protocol_Type==0 && firmware.Length>3)
+																if(result==0 && firmware.Length>3)
 																{
 																		io.module.ID=firmware;
 																		AddIOToSearchPort(io);
@@ -595,9 +595,9 @@ namespace LANNOTRA
 
 																IOAPI.uart_ChangeFormat(port,(byte)io.useDataBit,(byte)io.useParity,(byte)io.useStopBit);
 
-																Protocol_Type = Protocol.GetModuleName( io, ref firmware );
+																result = Protocol.GetModuleName( io, ref firmware );
 
-																if(Protocol_Type==0 && firmware.Length>3)
+																if(result==0 && firmware.Length>3)
 																{
 																		io.module.ID=firmware;
 																		AddIOToSearchPort(io);
@@ -619,9 +619,9 @@ namespace LANNOTRA
 
 																IOAPI.uart_ChangeFormat(port,(byte)io.useDataBit,(byte)io.useParity,(byte)io.useStopBit);
 
-																Protocol_Type = Protocol.GetModuleName( io, ref firmware );
+																result = Protocol.GetModuleName( io, ref firmware );
 
-																if(Protocol_Type==0 && firmware.Length>3)
+																if(result==0 && firmware.Length>3)
 																{
 																		io.module.ID=firmware;
 																		AddIOToSearchPort(io);
@@ -643,9 +643,9 @@ namespace LANNOTRA
 
 																IOAPI.uart_ChangeFormat(port,(byte)io.useDataBit,(byte)io.useParity,(byte)io.useStopBit);
 
-																Protocol_Type = Protocol.GetModuleName( io, ref firmware );
+																result = Protocol.GetModuleName( io, ref firmware );
 
-																if(Protocol_Type==0 && firmware.Length>3)
+																if(result==0 && firmware.Length>3)
 																{
 																		io.module.ID=firmware;
 																		AddIOToSearchPort(io);
@@ -677,15 +677,14 @@ namespace LANNOTRA
 						string firmware = string.Empty;
 						byte dataBit=0;
 						byte parity=0;
-						bool ifmafound=false;
-						short protocol=0;				
+						short result=0;				
 						if(Protocol.GetFirmware(io,ref firmware)==0)
 						{
 								if(firmware.Length>2)
 										io.module.Firmware =firmware;
 						}
 
-						ifmafound=Document.LoadModuleINI(io.module.ID,ref io);
+						Document.LoadModuleINI(io.module.ID,ref io);
 
 						if(io.module.ID.Substring(0,2)=="80")
 								//为解决I-8017的无限制IP问题，修改module属性
@@ -697,9 +696,9 @@ namespace LANNOTRA
 						if(io.useProtocol==(short)Protocol.ProtocolType.ePROTOCOL_TYPE_DCON)
 						{
 								CmdDebug cmdDebug= new CmdDebug("GetModuleProtocol");
-								protocol=Protocol.GetModuleProtocol( io, ref cmdDebug,ref dataBit, ref parity);
+								result=Protocol.GetModuleProtocol( io, ref cmdDebug,ref dataBit, ref parity);
 
-								if(protocol!=0)
+								if(result!=0)
 										io.supportedProtocol=(short)Protocol.ProtocolType.ePROTOCOL_TYPE_NONE;
 								else
 										io.supportedProtocol=parity;
@@ -709,9 +708,9 @@ namespace LANNOTRA
 								byte baud=0;
 								byte check=0;
 								CmdDebug cmdDebug= new CmdDebug("GetCommunicationPara");
-								protocol=Protocol.GetCommunicationPara( io, ref cmdDebug, ref baud, ref check, ref dataBit, ref parity );
+								result=Protocol.GetCommunicationPara( io, ref cmdDebug, ref baud, ref check, ref dataBit, ref parity );
 
-								if(protocol!=0)
+								if(result!=0)
 										io.supportedProtocol=(short)Protocol.ProtocolType.ePROTOCOL_TYPE_NONE;
 								else
 								{
