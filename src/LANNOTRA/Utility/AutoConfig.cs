@@ -53,7 +53,6 @@ namespace LANNOTRA
 
             short slot = 0;
             string id = string.Empty;
-            string respStr = string.Empty; ;
 
             CIO thisCIO;
 
@@ -71,7 +70,7 @@ namespace LANNOTRA
 
                         Platform.ChangeToSlot((byte)slot);
 
-                        retVal = Protocol.GetModuleName(Convert.ToInt32(slot), ref thisCIO);
+                        retVal = Protocol.GetModuleName(slot, ref thisCIO);
                         if (retVal == 0)
                         {
                           id = thisCIO.module.ID;
@@ -119,9 +118,9 @@ namespace LANNOTRA
                                 thisCIO.module.ID = id;
                                 thisCIO.slotLocate = (byte)slot;
                                 thisCIO.usePort = BackPlaneComport;//这个是Backplane的comport
-                                thisCIO.useProtocol = 0;
+                                thisCIO.useProtocol = (short)Protocol.ProtocolType.ePROTOCOL_TYPE_DCON;
                                 thisCIO.useTimeout = 200;
-                                thisCIO.useChecksum = 0;
+                                thisCIO.useChecksum = (short)Protocol.CheckSumType.eNon_CHECK_SUM;
 
                                 Console.WriteLine("id = {0}", id);
 

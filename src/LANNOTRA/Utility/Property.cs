@@ -24,8 +24,8 @@ namespace LANNOTRA
 
         public short RemoveAt(short index)
         {
-            if (index >= base.List.Count) return (short)(-1);
-            base.List.RemoveAt((int)index);
+            if (index >= base.List.Count) return -1;
+            base.List.RemoveAt(index);
             return (short)List.Count;
         }
 
@@ -33,11 +33,11 @@ namespace LANNOTRA
         {
             get
             {
-                return (Pair)base.List[(int)index];
+                return (Pair)base.List[index];
             }
             set
             {
-                base.List[(int)index] = value;
+                base.List[index] = value;
             }
         }
     }
@@ -104,11 +104,6 @@ namespace LANNOTRA
 
             char[] theEqual = { '=' };
 
-            int op1, op2;
-            op1 = op2 = -1;
-
-            Property thisPair = new Property();
-
             if (!m_bExist)
                 return false;			//ini文件都不存在，怎么读？
 
@@ -134,7 +129,6 @@ namespace LANNOTRA
                         //添加分组
                         SectionGroup theGroup = new SectionGroup(section);
                         Add(theGroup);
-                        op1 = 2;
                     }
                     else if (strLine.IndexOf("=") != -1)
                     {
@@ -162,7 +156,6 @@ namespace LANNOTRA
 
                         //把键＝值对加到分组中去。找这工夫，我都能写个Hash Table了^_^
                         thePairList.Add(thePair);
-                        op1 = 3;
                     }
                 }
             }

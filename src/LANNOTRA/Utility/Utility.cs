@@ -88,7 +88,6 @@ namespace LANNOTRA
 				/// <param name="port">PC Com Port Number</param>
 				public static bool OpenBackPlaneCom(ref short port)
 				{
-						short result=0;
 						if( Utility.OSPlatform==(short)(PlatVar.PlatformType.ePlatformNT))
 								port=0;
 						else if( Utility.OSPlatform==(short)(PlatVar.PlatformType.ePlatformLinux) || Utility.OSPlatform==(short)(PlatVar.PlatformType.eplatformInform))
@@ -116,7 +115,7 @@ namespace LANNOTRA
 
 						Platform.ChangeToSlot((byte)slot);
 
-						result = Protocol.GetModuleName((int)slot, ref io);
+						result = Protocol.GetModuleName(slot, ref io);
 
 						if(result == 0)
 						{
@@ -167,7 +166,7 @@ namespace LANNOTRA
 										io.module.ID="";
 										io.usePort=port;
 					
-										result = Protocol.GetModuleName((int)i, ref io);
+										result = Protocol.GetModuleName(i, ref io);
 
 										if(result == 0)
 										{

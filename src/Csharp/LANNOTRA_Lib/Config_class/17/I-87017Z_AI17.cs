@@ -597,11 +597,11 @@ namespace LANNOTRA
             {
                 if (this.gIO.module.ID.IndexOf("17D") >= 0 || this.gIO.module.ID.IndexOf("17Z") >= 0)
                 {
-                    errCode = AIProtocol.ReadAI(gIO, ref tmpDebug, chIndex, (short)useDataFormat, (short)useChTypeCode[chIndex], ref aiFVal, ref aiHVal);
+                    errCode = AIProtocol.ReadAI(gIO, ref tmpDebug, chIndex, useDataFormat, useChTypeCode[chIndex], ref aiFVal, ref aiHVal);
                 }
                 else
                 {
-                    errCode = AIProtocol.ReadAI(gIO, ref tmpDebug, chIndex, (short)useDataFormat, (short)useTypeCode, ref aiFVal, ref aiHVal);
+                    errCode = AIProtocol.ReadAI(gIO, ref tmpDebug, chIndex, useDataFormat, useTypeCode, ref aiFVal, ref aiHVal);
                 }
             }
             else
@@ -627,18 +627,14 @@ namespace LANNOTRA
                 descrList.Add(this.gIO.module.Firmware);
 
                 configList.Add("MODULE_COMMUNICATION");
-                byte offlineMode = (byte)(tmpDataFormat +
-                                          (byte)(tmpFastMode << 5) +
-                                          (byte)(tmpChecksum << 6) +
-                                          (byte)(tmpInputFilter << 7));
 
                 descrList.Add(string.Format("Address({0:X2}) Baudrate({1}) Checksum({2})",
                                 gIO.netAddress,
                                 Var.BaudRateSelection[gIO.useBaudrate],
-                                Var.checksumStr[(int)gIO.useChecksum]));
+                                Var.checksumStr[gIO.useChecksum]));
 
                 configList.Add("MODULE_CONFIG");
-                descrList.Add(string.Format("TypeCode({0:02X}) FastMode({1}) InputFilter({2})", Var.gsRangeCode[(int)this.useTypeCode], Var.fastModeStr[(int)this.useFastMode], Var.filterStr[(int)this.useInputFilter]));
+                descrList.Add(string.Format("TypeCode({0:02X}) FastMode({1}) InputFilter({2})", Var.gsRangeCode[this.useTypeCode], Var.fastModeStr[this.useFastMode], Var.filterStr[this.useInputFilter]));
 
                 int i;
 
@@ -657,7 +653,7 @@ namespace LANNOTRA
                     for (i = 0; i < gIO.module.aiCh; i++)
                     {
                         configList.Add("CH" + string.Format("{0:X1}", i) + "_INPUT_RANGE");
-                        descrList.Add(Var.gsRangeCode[(int)this.useChTypeCode[i]]);
+                        descrList.Add(Var.gsRangeCode[this.useChTypeCode[i]]);
                     }
                 }
 
@@ -690,7 +686,7 @@ namespace LANNOTRA
 
                 if (!OffLineFlag)
                 {
-                    if (useProtocol == 0)
+                    if (useProtocol == (byte)Protocol.ProtocolType.ePROTOCOL_TYPE_DCON)
                     {
                         tmpDebug = new CmdDebug("GetModuleConfig");
                         errCode = Protocol.GetModuleConfig(gIO, ref tmpDebug, ref ModuleType, ref baudrateReg, ref TransmissionReg);
@@ -813,9 +809,9 @@ namespace LANNOTRA
                 else
                 {
                     TransmissionReg = (byte)(useDataFormat +
-                                             (byte)(useFastMode << 5) +
-                                             (byte)(useChecksum << 6) +
-                                             (byte)(useInputFilter << 7));
+                                             (useFastMode << 5) +
+                                             (useChecksum << 6) +
+                                             (useInputFilter << 7));
 
                     if (gIO.slotLocate >= 0)
                         writeList[0] = string.Format("25{0:X2}{1:X2}{2:X2}{3:X2}21F",
@@ -832,7 +828,6 @@ namespace LANNOTRA
         public short SetChTypeCode(short chIndex, byte typeCode)
         {
             short errCode = -1;
-            String tmpString = this.gIO.module.ID;
 
 
             try
@@ -871,7 +866,6 @@ namespace LANNOTRA
         public short GetChTypeCode(short chIndex, ref byte typeCode)
         {
             short errCode = -1;
-            String tmpString = this.gIO.module.ID;
             try
             {
                 if (this.gIO.module.ID.IndexOf("17Z") >= 0 || this.gIO.module.ID.IndexOf("17D") >= 0)
@@ -926,7 +920,6 @@ namespace LANNOTRA
         public short SetSingleMode(byte ifSingleMode)
         {
             short errCode = -1;
-            String tmpString = this.gIO.module.ID;
 
 
             try
@@ -995,7 +988,6 @@ namespace LANNOTRA
         public short GetSingleMode(ref byte ifSingleMode)
         {
             short errCode = -1;
-            String tmpString = this.gIO.module.ID;
 
             if (this.gIO.module.ID.IndexOf("17Z") >= 0 || this.gIO.module.ID.IndexOf("17D") >= 0)
             {
@@ -1048,19 +1040,19 @@ namespace LANNOTRA
 
                 if (!OffLineFlag)
                 {
-                    if (useProtocol == 0)
+                    if (useProtocol == (byte)Protocol.ProtocolType.ePROTOCOL_TYPE_DCON)
                     {
                         tmpDebug = new CmdDebug("SetModuleConfig");
 
                         byte crReg = (byte)(useDataFormat +
-                                            (byte)(useFastMode << 5) +
-                                            (byte)(useChecksum << 6) +
-                                            (byte)(useInputFilter << 7));
+                                            (useFastMode << 5) +
+                                            (useChecksum << 6) +
+                                            (useInputFilter << 7));
 
                         TransmissionFF = (byte)(tmpDataFormat +
-                                                (byte)(tmpFastMode << 5) +
-                                                (byte)(tmpChecksum << 6) +
-                                                (byte)(tmpInputFilter << 7));
+                                                (tmpFastMode << 5) +
+                                                (tmpChecksum << 6) +
+                                                (tmpInputFilter << 7));
 
                         if (tmpStopBit == 2)
                             formatIndex = 1;
@@ -1114,7 +1106,7 @@ namespace LANNOTRA
 
                                 if (errCode != 0)
                                 {
-                                    EventCenter.UpdateAddress((byte)0);
+                                    EventCenter.UpdateAddress(0);
                                     EventCenter.ConfigEvent(5,
                                                   DateTime.Now.ToString() + " :: " + tmpDebug.cmdName +
                                                   "Cmd=" + tmpDebug.cmd +
@@ -1177,8 +1169,8 @@ namespace LANNOTRA
                         if (tmpFastMode != useFastMode || tmpInputFilter != useInputFilter)
                         {
                             tmpDebug = new CmdDebug("SetModuleFF");
-                            TransmissionFF = (byte)((byte)(tmpFastMode << 5) +
-                                                             (byte)(tmpInputFilter << 7));
+                            TransmissionFF = (byte)((tmpFastMode << 5) +
+                                                             (tmpInputFilter << 7));
 
                             Protocol.SetModuleFF(gIO, ref tmpDebug, TransmissionFF);
                         }
@@ -1186,7 +1178,7 @@ namespace LANNOTRA
                         if (tmpDataFormat != useDataFormat)
                         {
                             tmpDebug = new CmdDebug("SetModbusDataFormat");
-                            Protocol.SetModbusDataFormat(gIO, ref tmpDebug, (byte)tmpDataFormat);
+                            Protocol.SetModbusDataFormat(gIO, ref tmpDebug, tmpDataFormat);
                         }
                     }
 
@@ -1208,9 +1200,9 @@ namespace LANNOTRA
                 else
                 {
                     TransmissionFF = (byte)(tmpDataFormat +
-                                            (byte)(tmpFastMode << 5) +
-                                            (byte)(tmpChecksum << 6) +
-                                            (byte)(tmpInputFilter << 7));
+                                            (tmpFastMode << 5) +
+                                            (tmpChecksum << 6) +
+                                            (tmpInputFilter << 7));
 
                     useNetAddress = tmpNetAddress;
                     useTypeCode = tmpTypeCode;
