@@ -12,7 +12,7 @@ namespace LANNOTRA
         public static readonly string[] checksumStr = { "Disable", "Enable" };
         public static readonly string[] fastModeStr = { "Normal", "Fast" };
         public static readonly string[] filterStr = { "60Hz Rejection", "50Hz Rejection" };
-        public static readonly string[] sinleEndedString = { "Differential", "Single-Ended" };
+        public static readonly string[] singleEndedString = { "Differential", "Single-Ended" };
 
         /// <summary>
         /// IOAPI 与 Protocol 返回的错误代码文字

@@ -641,7 +641,7 @@ namespace LANNOTRA
                 if (this.gIO.module.ID.IndexOf("17Z") >= 0 || this.gIO.module.ID.IndexOf("17D") >= 0)
                 {
                     configList.Add("SINGLE_DIFFERENTIAL");
-                    descrList.Add(string.Format("Analog Input Singnal Type = {0}", Var.sinleEndedString[this.useSingleEndedMode & 0x01]));
+                    descrList.Add(string.Format("Analog Input Singnal Type = {0}", Var.singleEndedString[this.useSingleEndedMode & 0x01]));
                 }
 
                 configList.Add("CHANNEL_ENABLE_STATUS");
